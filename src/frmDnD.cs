@@ -88,6 +88,11 @@ namespace ZalteNo {
 
         private void timer1_Tick(object sender, EventArgs e)
         {
+            // The pointer stayed away for the interval: exits only while no drop is being processed.
+            if (label1.AllowDrop)
+            {
+                Application.Exit();
+            }
         }
 
         private void label1_MouseEnter(object sender, EventArgs e)
