@@ -7,12 +7,14 @@ using Xunit;
 
 namespace ZalteNo.Tests
 {
-    public class DismissTests
+    public class StartAndDismissTests
     {
         [Fact]
-        public void ProgramEndsTwoSecondsAfterThePointerLeavesTheWindow()
+        public void WindowOpensCentredOnThePointerAndEndsTwoSecondsAfterThePointerLeavesIt()
         {
             Stopwatch sinceLeave = new Stopwatch();
+            Point centre = Point.Empty, pointer = Point.Empty;
+            string tip = null;
             Thread loop = new Thread(() =>
             {
                 frmDnD form = new frmDnD(new string[0]);
@@ -21,6 +23,9 @@ namespace ZalteNo.Tests
                 {
                     // The window opened under the pointer; moving the pointer away is a real leave.
                     leave.Stop();
+                    centre = new Point(form.Left + form.Width / 2, form.Top + form.Height / 2);
+                    pointer = Cursor.Position;
+                    tip = ((ToolTip)Drop.Private(form, "toolTip1")).GetToolTip((Control)Drop.Private(form, "label1"));
                     Cursor.Position = new Point(form.Right + 50, form.Bottom + 50);
                     sinceLeave.Start();
                 };
@@ -33,6 +38,8 @@ namespace ZalteNo.Tests
             loop.Start();
 
             Assert.True(loop.Join(15000), "the window stayed open");
+            Assert.Equal(pointer, centre);
+            Assert.Equal("Drop your files here ...", tip);
             Assert.InRange(sinceLeave.ElapsedMilliseconds, 1900, 10000);
         }
     }
