@@ -53,7 +53,7 @@ namespace ZalteNo.Tests
         public void TextPairsHeaderNamesWithEachRowsFields()
         {
             IList<IDictionary<string, string>> rows = (IList<IDictionary<string, string>>)Call("ComOutlookDropText",
-                new DataObject(DataFormats.Text, "Subject\tSize\t\tFrom\r\nHello\t12\tx\tAnn\r\nBye\r"));
+                new DataObject(DataFormats.Text, "Subject\tSize\t\tFrom\r\nHello\t12\tx\tAnn\tmore\r\nBye\r"));
             Assert.Equal(2, rows.Count);
             Assert.Equal(new Dictionary<string, string> { { "Subject", "Hello" }, { "Size", "12" }, { "From", "Ann" } }, rows[0]);
             Assert.Equal(new Dictionary<string, string> { { "Subject", "Bye" } }, rows[1]);
