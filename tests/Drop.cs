@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
-using ZalteNo;
 
 // Every test here writes to the one standard output, and one moves the pointer.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
