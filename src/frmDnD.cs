@@ -103,8 +103,8 @@ namespace ZalteNo {
         private void label1_DragEnter(object sender, DragEventArgs e)
         {
             timer1.Stop();
-            // Every effect is offered, so any source can complete the drop.
-            e.Effect = DragDropEffects.All;
+            // Only copy is accepted: the items are read, never moved, so the source keeps them.
+            e.Effect = DragDropEffects.Copy;
             toolTip1.Active = true;
         }
 
@@ -1063,12 +1063,12 @@ namespace ZalteNo {
                     // The first line holds tab-separated column names, and each later line is one
                     // record. For example, "Subject\tSize\nHello\t12" gives {Subject: Hello, Size:
                     // 12}.
-                    string[] sa_0 = sa[0].Trim().Split('\t');
+                    string[] sa_0 = sa[0].TrimEnd('\r').Split('\t');
                     for (int i = 1; i < sa.Length; i++)
                     {
                         IDictionary<string, string> props = new Dictionary<string, string>();
-                        string[] sa_i = sa[i].Trim().Split('\t');
-                        // Fields are paired only up to the shorter of the header and the row. Trim
+                        string[] sa_i = sa[i].TrimEnd('\r').Split('\t');
+                        // Fields are paired only up to the shorter of the header and the row. TrimEnd
                         // above drops a trailing "\r" from each line.
                         for (int j = 0; j < Math.Min(sa_i.Length, sa_0.Length); j++)
                         {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -29,6 +30,12 @@ namespace ZalteNo.Tests
             try
             {
                 frmDnD form;
+                // The drop is only ever accepted as a copy, so a source that allows a move keeps its items.
+                DragEventArgs enter = new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.None);
+                typeof(Control).GetMethod("OnDragEnter", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(Drop.Private(new frmDnD(new string[0]), "label1"), new object[] { enter });
+                Assert.Equal(DragDropEffects.Copy, enter.Effect);
+
                 List<Dictionary<string, string>> both = Drop.Records(new string[0], data, out form);
                 Assert.Equal(new[] { file, sub }, both.Select(r => r["path"]));
                 Assert.Equal(new Dictionary<string, string> { { "path", file }, { "name", "Readme.TXT" }, { "type", "file" }, { "ext", "txt" }, { "size", "5" } }, both[0]);
