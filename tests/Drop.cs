@@ -26,8 +26,7 @@ namespace ZalteNo.Tests
             Console.SetOut(captured);
             try
             {
-                typeof(Control).GetMethod("OnDragDrop", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(label, new object[] { new DragEventArgs(data, 0, 0, 0, DragDropEffects.All, DragDropEffects.All) });
+                Raise(label, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.All, DragDropEffects.All));
             }
             finally
             {
@@ -37,6 +36,12 @@ namespace ZalteNo.Tests
                 .Select(record => record.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
                     .ToDictionary(line => line.Substring(0, line.IndexOf(": ")), line => line.Substring(line.IndexOf(": ") + 2)))
                 .ToList();
+        }
+
+        /// <summary>Raises a drag event on the control as the window system would.</summary>
+        public static void Raise(Control control, string method, DragEventArgs e)
+        {
+            typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
         }
 
         public static object Private(object target, string name)

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -30,17 +29,16 @@ namespace ZalteNo.Tests
             try
             {
                 frmDnD form;
-                // The drop is only ever accepted as a copy, so a source that allows a move keeps its items.
-                DragEventArgs enter = new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.None);
-                typeof(Control).GetMethod("OnDragEnter", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(Drop.Private(new frmDnD(new string[0]), "label1"), new object[] { enter });
-                Assert.Equal(DragDropEffects.Copy, enter.Effect);
-
                 List<Dictionary<string, string>> both = Drop.Records(new string[0], data, out form);
                 Assert.Equal(new[] { file, sub }, both.Select(r => r["path"]));
                 Assert.Equal(new Dictionary<string, string> { { "path", file }, { "name", "Readme.TXT" }, { "type", "file" }, { "ext", "txt" }, { "size", "5" } }, both[0]);
                 Assert.Equal(new Dictionary<string, string> { { "path", sub }, { "name", "sub" }, { "type", "folder" } }, both[1]);
                 Assert.Equal("3 / 3", ((Label)Drop.Private(form, "label1")).Text);
+
+                // The drop is only ever accepted as a copy, so a source that allows a move keeps its items.
+                DragEventArgs enter = new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.None);
+                Drop.Raise((Label)Drop.Private(form, "label1"), "OnDragEnter", enter);
+                Assert.Equal(DragDropEffects.Copy, enter.Effect);
 
                 // Later arguments win, and a mode's name is read in any case.
                 Assert.Equal(new[] { sub }, Drop.Records(new[] { "file", "DIR" }, data, out form).Select(r => r["path"]));
