@@ -14,9 +14,9 @@ namespace ZalteNo {
     {
         private enum SDND { both, dir, file, tree }
         /// <summary>
-        /// Zero is both.
+        /// Dropped items are listed by this mode, both unless an argument names another.
         /// </summary>
-        private SDND _dnd = 0;
+        private SDND _dnd = SDND.both;
 
         public static void err(string s)
         {
