@@ -187,9 +187,9 @@ namespace ZalteNo {
                     // subfolder ends with a maximum of 1 + 3 + 1 = 5, before that subfolder's own
                     // contents.
                     progressBar1.Maximum += files.Length;
-                    foreach (string folderPath in files)
+                    foreach (string filePath in files)
                     {
-                        addDropFile(folderPath);
+                        addDropFile(filePath);
                     }
                     string[] dirs = Directory.GetDirectories(path);
                     progressBar1.Maximum += dirs.Length;
@@ -866,8 +866,8 @@ namespace ZalteNo {
             {
                 attachmentList = ComOutlookDropFiles(e);
             }
-            object oop = ComOutlook();
-            if (oop == null)
+            object outlook = ComOutlook();
+            if (outlook == null)
             {
                 return;
             }
@@ -875,7 +875,7 @@ namespace ZalteNo {
             {
                 // The items come from the explorer's current selection, not from the drop data.
                 // The drop only says whether whole items or attachments are wanted.
-                object explorer = ComCall(oop, "ActiveExplorer"); // Application.ActiveExplorer
+                object explorer = ComCall(outlook, "ActiveExplorer"); // Application.ActiveExplorer
                 object sel = ComProp(explorer, "Selection");
                 // This replaces the maximum: each selected item counts as one step in whole-item
                 // mode.
@@ -989,8 +989,8 @@ namespace ZalteNo {
             }
             finally
             {
-                Marshal.ReleaseComObject(oop);
-                oop = null;
+                Marshal.ReleaseComObject(outlook);
+                outlook = null;
             }
         }
 
@@ -1057,24 +1057,24 @@ namespace ZalteNo {
             }
             if (s != string.Empty)
             {
-                string[] sa = s.Split('\n');
-                if (sa.Length > 1)
+                string[] lines = s.Split('\n');
+                if (lines.Length > 1)
                 {
                     // The first line holds tab-separated column names, and each later line is one
                     // record. For example, "Subject\tSize\nHello\t12" gives {Subject: Hello, Size:
                     // 12}.
-                    string[] sa_0 = sa[0].TrimEnd('\r').Split('\t');
-                    for (int i = 1; i < sa.Length; i++)
+                    string[] header = lines[0].TrimEnd('\r').Split('\t');
+                    for (int i = 1; i < lines.Length; i++)
                     {
                         IDictionary<string, string> props = new Dictionary<string, string>();
-                        string[] sa_i = sa[i].TrimEnd('\r').Split('\t');
+                        string[] fields = lines[i].TrimEnd('\r').Split('\t');
                         // Fields are paired only up to the shorter of the header and the row. TrimEnd
                         // above drops a trailing "\r" from each line.
-                        for (int j = 0; j < Math.Min(sa_i.Length, sa_0.Length); j++)
+                        for (int j = 0; j < Math.Min(fields.Length, header.Length); j++)
                         {
-                            if (sa_0[j] != "")
+                            if (header[j] != "")
                             {
-                                props.Add(sa_0[j], sa_i[j]);
+                                props.Add(header[j], fields[j]);
                             }
                         }
                         // Rows that pair nothing, such as a trailing blank line, are not added.
